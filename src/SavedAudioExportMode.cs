@@ -1,0 +1,7 @@
+namespace DipshitCut;
+
+internal enum SavedAudioExportMode
+{
+	FirstAudio,
+	NoAudio
+}

@@ -1,0 +1,5 @@
+using System.Windows.Media;
+
+namespace DipshitCut;
+
+public sealed record TimelineThumbnail(TimeSpan Time, ImageSource Image);
