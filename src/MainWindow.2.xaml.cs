@@ -17,6 +17,8 @@ public partial class MainWindow : Window
         SpecificStream,
     }
 
+    private sealed partial record AudioExportSelection(AudioExportMode Mode, int? StreamIndex);
+
     private sealed partial record AudioExportSelection
     {
         public static AudioExportSelection FirstAudio { get; } = new(AudioExportMode.FirstAudio, null);
@@ -57,6 +59,11 @@ public partial class MainWindow : Window
         public static OutputVideoSettings H264Amf { get; } = new(OutputVideoKind.H264, "H264 AMF", "h264_amf", "aac", ".mp4", true, HardwareEncoderKind.Amf, false);
         public static OutputVideoSettings HevcAmf { get; } = new(OutputVideoKind.Hevc, "H265 AMF", "hevc_amf", "aac", ".mp4", true, HardwareEncoderKind.Amf, false);
         public static OutputVideoSettings Av1Amf { get; } = new(OutputVideoKind.Av1, "AV1 AMF", "av1_amf", "libopus", ".webm", true, HardwareEncoderKind.Amf, false);
+
+        public static IReadOnlyList<OutputVideoSettings> All { get; } =
+        [
+            H264, Hevc, Vp8, Vp9, Av1, H264Nvenc, HevcNvenc, Av1Nvenc, H264Qsv, HevcQsv, Vp9Qsv, Av1Qsv, H264Amf, HevcAmf, Av1Amf
+        ];
     }
 
     private readonly record struct AspectRatio(double Width, double Height);
@@ -86,6 +93,20 @@ public partial class MainWindow : Window
             return resolved < sourceFrameRate - 0.001 ? resolved : null;
         }
     }
+
+    private enum PreciseCutOutcome
+    {
+        SmartRendered,
+        Reencoded,
+    }
+
+    private readonly record struct VideoResolution(int Width, int Height);
+
+    private sealed record SizeLimitedEncodeResult(VideoResolution Resolution, int VideoKbps, int AudioKbps, int? AudioChannels, double? FrameRate);
+
+    private readonly record struct SourceSizeTargetSuggestion(long TargetBytes, long InputBytes);
+
+    private sealed record SourceVideoInfo(TimeSpan Duration, double FrameRate, int Width, int Height, string VideoCodec, int AudioStreamCount);
 
     private sealed record VideoCrop(int Width, int Height, int X, int Y);
 

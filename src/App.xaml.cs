@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DipshitCut;
+
+public partial class App : Application
+{
+}
