@@ -36,9 +36,13 @@ public sealed class UserDefaultsStoreTests : IDisposable
     }
 
     [Fact]
-    public void FileThatIsNotJsonFailsWithMessage()
+    public void MissingFileIsFineButFileThatIsNotJsonFailsWithMessage()
     {
         var store = new UserDefaultsStore(Path.Combine(_folder, "settings.json"));
+        Assert.True(store.TryLoad(out ExportDefaults? missing, out string? missingError));
+        Assert.Null(missing);
+        Assert.Null(missingError);
+
         File.WriteAllText(store.FilePath, "this is not json");
 
         Assert.False(store.TryLoad(out ExportDefaults? loaded, out string? error));
