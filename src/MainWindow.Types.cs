@@ -1,10 +1,4 @@
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace DipshitCut;
 
@@ -17,9 +11,7 @@ public partial class MainWindow : Window
         SpecificStream,
     }
 
-    private sealed partial record AudioExportSelection(AudioExportMode Mode, int? StreamIndex);
-
-    private sealed partial record AudioExportSelection
+    private sealed record AudioExportSelection(AudioExportMode Mode, int? StreamIndex)
     {
         public static AudioExportSelection FirstAudio { get; } = new(AudioExportMode.FirstAudio, null);
         public static AudioExportSelection NoAudio { get; } = new(AudioExportMode.NoAudio, null);
