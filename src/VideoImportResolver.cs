@@ -74,7 +74,7 @@ internal static class VideoImportResolver
 
 	public static bool IsVideoFilePath(string path)
 	{
-		return VideoFileExtensions.Contains(System.IO.Path.GetExtension(path));
+		return VideoFileExtensions.Contains(Path.GetExtension(path));
 	}
 
 	private static bool TryFromFileDrop(IEnumerable<string> paths, out VideoImportRequest? request)
